@@ -10,7 +10,7 @@ for _ in $(seq 60); do
   (exec 3<> /dev/tcp/127.0.0.1/10000) 2> /dev/null && break
   sleep 0.5
 done
-dotnet test tests
+dotnet build example && dotnet test tests
 status=$?
 kill "$pid"
 exit "$status"
