@@ -10,6 +10,7 @@ using System;
 using System.IO;
 using Azure.Storage.Blobs.Specialized;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace PelleLix.FileStorage
 {
@@ -33,7 +34,11 @@ namespace PelleLix.FileStorage
         public string GetFileURLFor(string fileName, string tenantCode, string dataListName, string? relatedRecordFriendlyID)
         {
             var container = new BlobContainerClient(_configuration.NoteFileAzureBlobStorageConnectionString, _configuration.NoteFileAttachmentAzureBlobContainerName);
-            var blob = container.GetBlobClient(GetFullFilePath(fileName, tenantCode, dataListName, relatedRecordFriendlyID, DateTime.UtcNow));
+            var path = GetFullFilePath(fileName, tenantCode, dataListName, relatedRecordFriendlyID, DateTime.UtcNow);
+            // The stored path holds the upload's timestamp: take the latest blob stored under this name, else the path for an upload now.
+            var folder = path.Remove(path.Length - fileName.Length - "yyyyMMddHHmmss-".Length);
+            var storedPath = container.Exists() ? container.GetBlobs(prefix: folder).Select(b => b.Name).LastOrDefault(name => name.Length == path.Length && name.EndsWith("-" + fileName)) : null;
+            var blob = container.GetBlobClient(storedPath ?? path);
 
             return blob.Uri.AbsoluteUri;
         }

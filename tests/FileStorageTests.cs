@@ -87,6 +87,15 @@ namespace PelleLix.FileStorage.Tests
         }
 
         [Fact]
+        public async Task GetFileURLFor_FindsFileUploadedAtAnEarlierSecond()
+        {
+            var uploaded = await _repository.UploadFile("a.pdf", "acme", "contacts", "42", new byte[] { 1 }, "application/pdf");
+            await Task.Delay(1100);
+
+            Assert.Equal(uploaded.LocatedAtURL, _repository.GetFileURLFor("a.pdf", "acme", "contacts", "42"));
+        }
+
+        [Fact]
         public async Task UploadFile_StoresBlobWithOriginalNameAndCacheControl()
         {
             var uploaded = await _repository.UploadFile("a.pdf", "acme", "contacts", "42", new byte[] { 1, 2 }, "application/pdf");
