@@ -67,7 +67,7 @@ namespace PelleLix.FileStorage
 
             BlockBlobClient blob = new BlockBlobClient(_configuration.NoteFileAzureBlobStorageConnectionString, _configuration.NoteFileAttachmentAzureBlobContainerName, blobPath);
             List<string> blockIds = new List<string>();
-            int blockId = 0;
+            int blockIndex = 0;
             int contentProcessed = 0;
             var currentBlockSize = MAX_BLOCK_SIZE;
 
@@ -81,7 +81,7 @@ namespace PelleLix.FileStorage
                 byte[] nextBlock = new byte[currentBlockSize];
                 Array.Copy(fileContents, contentProcessed, nextBlock, 0, currentBlockSize);
 
-                string blockID = Convert.ToBase64String(BitConverter.GetBytes(blockId));
+                string blockID = Convert.ToBase64String(BitConverter.GetBytes(blockIndex));
 
                 await blob.StageBlockAsync(blockID, new MemoryStream(nextBlock, true));
 
@@ -89,7 +89,7 @@ namespace PelleLix.FileStorage
 
                 contentProcessed += currentBlockSize;
 
-                blockId++;
+                blockIndex++;
             }
 
             var metadata = new Dictionary<string, string> { { "OriginalFileName", fileName } };
