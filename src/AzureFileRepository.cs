@@ -36,8 +36,13 @@ namespace PelleLix.FileStorage
             var container = new BlobContainerClient(_configuration.NoteFileAzureBlobStorageConnectionString, _configuration.NoteFileAttachmentAzureBlobContainerName);
             var path = GetFullFilePath(fileName, tenantCode, dataListName, relatedRecordFriendlyID, DateTime.UtcNow);
             // The stored path holds the upload's timestamp: take the latest blob stored under this name, else the path for an upload now.
-            var folder = path.Remove(path.Length - fileName.Length - "yyyyMMddHHmmss-".Length);
-            var storedPath = container.Exists() ? container.GetBlobsByHierarchy(delimiter: "/", prefix: folder).Where(item => item.IsBlob).Select(item => item.Blob.Name).LastOrDefault(name => name.Length == path.Length && name.EndsWith("-" + fileName)) : null;
+            var folder = path.Remove(path.LastIndexOf('/') + 1);
+            var storedPath = container.Exists()
+                ? container.GetBlobsByHierarchy(delimiter: "/", prefix: folder)
+                    .Where(item => item.IsBlob)
+                    .Select(item => item.Blob.Name)
+                    .LastOrDefault(name => name.Length == path.Length && name.EndsWith("-" + fileName))
+                : null;
             var blob = container.GetBlobClient(storedPath ?? path);
 
             return blob.Uri.AbsoluteUri;
